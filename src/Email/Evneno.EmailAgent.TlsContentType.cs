@@ -1,0 +1,10 @@
+namespace Evneno.Email
+{
+    internal enum TlsContentType
+    {
+        ctChangeCiherSpec = 20,
+        ctAlert = 21,
+        ctHandshake = 22,
+        ctApplicationData = 23,
+    }
+}

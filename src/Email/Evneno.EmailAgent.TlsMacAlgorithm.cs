@@ -1,0 +1,9 @@
+namespace Evneno.Email
+{
+    internal enum TlsMacAlgorithm
+    {
+        MD5,
+        SHA,
+        SHA256
+    }
+}
