@@ -674,7 +674,7 @@ namespace Evneno.Email
                 InitializeKey(TlsConnectionEnd.ceClient);
             }
 
-            if (pServerResponse != null)
+            if (!ReferenceEquals(pServerResponse, null))
             {
                 do
                 {
@@ -828,9 +828,9 @@ namespace Evneno.Email
 
                 int nLength = objData.ReadNumber(p, 2);
 
-                if (nLength > 16384)  //16KB max
+                if (nLength > 16384 + 2048)  //16KB max + overhead
                 {
-                    throw new TlsException("Envelope data length exceeds 2^14.", TlsExceptionType.tls, TlsExceptionLocation.tlsErrorTooLong);
+                    throw new TlsException("Envelope data length exceeds 2^14 + 2048.", TlsExceptionType.tls, TlsExceptionLocation.tlsErrorTooLong);
                 }
 
                 p += 2;
@@ -1219,7 +1219,7 @@ namespace Evneno.Email
                 InitializeKey(TlsConnectionEnd.ceClient);
             }
 
-            if (pServerResponse != null)
+            if (!ReferenceEquals(pServerResponse, null))
             {
                 do
                 {
@@ -1284,9 +1284,9 @@ namespace Evneno.Email
 
                 int nLength = objData.ReadNumber(p, 2);
 
-                if (nLength > 16384 + 24)  //16KB max + overhead
+                if (nLength > 16384 + 2048)  //16KB max + overhead
                 {
-                    throw new TlsException("Envelope data length exceeds 2^14 + 24.", TlsExceptionType.tls, TlsExceptionLocation.tlsErrorTooLong);
+                    throw new TlsException("Envelope data length exceeds 2^14 + 2048.", TlsExceptionType.tls, TlsExceptionLocation.tlsErrorTooLong);
                 }
 
                 p += 2;
