@@ -503,11 +503,14 @@ namespace Evneno.EmailAgent
 
 				string sz, szCommand;
 
-				Write("");
+				if (m_objTls.m_bSMTPGreetingReceived == false)
+				{
+					Write("");
 
-				sz = Response();
-				if (sz.Substring(0, 3) != "+OK")
-					throw new QueueException(QueueError.QM_RECEIVED, sz);
+					sz = Response();
+					if (sz.Substring(0, 3) != "+OK")
+						throw new QueueException(QueueError.QM_RECEIVED, sz);
+				}
 
                 // OAuth support, in case of XAUTH just send Bearer authorization token in the password field
                 // which should start with "[OAUTH]"
@@ -1140,7 +1143,7 @@ namespace Evneno.EmailAgent
 			{
 				QueueError error = (QueueError)(e.GetType() == typeof(QueueException) ? ((QueueException)e).m_nType : QueueError.QM_SYSTEM);
 
-				if (this.m_bDNSMode == true && e.Message.Length > 1 && e.Message[0] == '5')
+				if (this.m_bDNSMode == true && e.Message.Length > 1 && e.Message.TrimStart('[')[0] == '5')
 					error = QueueError.QM_ERROR;
 
 				LogMessage(error, e.Message, objCtx);
@@ -1334,7 +1337,7 @@ namespace Evneno.EmailAgent
 				catch (Exception e)
 				{
 					string strError = (strSecret != null && strSecret.Length > 0) ? e.Message.Replace(strSecret, "***") : e.Message;
-					if (e.Message[0] != '4' && e.Message[0] != '5')
+					if (e.Message.TrimStart('[')[0] != '4' && e.Message.TrimStart('[')[0] != '5')
 					{
 						LogMessage(QueueError.QM_FAILURE, strError, objCtx);
 						return false;
