@@ -1,0 +1,105 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using Evneno.Email;
+using Xunit;
+
+namespace EmailAgent.Tests
+{
+	public class TlsTests
+	{
+		// One suite of each family: RSA or ECDHE key exchange, CBC with SHA or SHA-256 MAC, or GCM
+		[Theory]
+		[InlineData("-tls1 -cipher AES128-SHA:@SECLEVEL=0", 0x0301, 0x002F)]
+		[InlineData("-tls1_2 -cipher AES128-SHA", 0x0303, 0x002F)]
+		[InlineData("-tls1_2 -cipher AES256-SHA256", 0x0303, 0x003D)]
+		[InlineData("-tls1_2 -cipher ECDHE-RSA-AES128-SHA256", 0x0303, 0xC027)]
+		[InlineData("-tls1_2 -cipher AES128-GCM-SHA256", 0x0303, 0x009C)]
+		[InlineData("-tls1_2 -cipher ECDHE-RSA-AES128-GCM-SHA256", 0x0303, 0xC02F)]
+		public void HandshakesAndExchangesFullSizeRecords(string strOptions, int nVersion, int nSuite)
+		{
+			int nPort = OpenSsl.FreePort("127.0.0.1");
+			using (Process objServer = OpenSsl.Server("127.0.0.1", nPort, "-rev " + strOptions))
+			using (TcpClient objClient = new TcpClient("127.0.0.1", nPort))
+			{
+				TlsManager objTls = new TlsManager();
+				objTls.SetSocket(objClient.Client);
+				objTls.SetTlsVersion((ushort)nVersion);
+				Assert.True(objTls.DoHandshake(), objTls.m_bstrError);
+				Assert.Equal(nSuite, (int)objTls.m_nCipherSuite);
+
+				// s_server -rev answers each line reversed: this one comes back as a 550 reply in one record of nearly 2^14 bytes
+				byte[] b = Encoding.ASCII.GetBytes(new string('x', 16370) + " 055\r\n");
+				Assert.False(objTls.SocketSend(b, 0, b.Length, true));
+				Assert.StartsWith("550 xxxx", objTls.m_bstrError);
+			}
+		}
+
+		[Fact]
+		public void SendsThroughStartTlsAndImplicitTls()
+		{
+			using (SmtpPeer objStartTls12 = new SmtpPeer { StartTlsOptions = "-tls1_2" })
+			using (SmtpPeer objStartTls10 = new SmtpPeer { StartTlsOptions = "-tls1 -cipher AES256-SHA:@SECLEVEL=0" })
+			using (SmtpPeer objImplicit = new SmtpPeer("127.0.0.45", 465, "-tls1_2"))
+			{
+				string strTls12, strTls10, strImplicit;
+				using (new Agent(
+					Agent.Queue("StartTls12", out strTls12, "SMTPHost", "127.0.0.1", "SMTPPort", objStartTls12.Port.ToString(), "TLS", "2"),
+					Agent.Queue("StartTls10", out strTls10, "SMTPHost", "127.0.0.1", "SMTPPort", objStartTls10.Port.ToString(), "TLS", "1"),
+					Agent.Queue("Implicit", out strImplicit, "SMTPHost", "127.0.0.45", "SMTPPort", "465", "TLS", "2")))
+				{
+					foreach (string strPath in new[] { strTls12, strTls10, strImplicit })
+						Agent.Drop(strPath, "1", Agent.Message());
+					Agent.Wait(() => new[] { strTls12, strTls10, strImplicit }.All(p => Agent.Files(Path.Combine(p, "Sent"), "*.eam-new").Length == 1), "the messages in Sent");
+				}
+				foreach (SmtpPeer objPeer in new[] { objStartTls12, objStartTls10, objImplicit })
+				{
+					Assert.True(objPeer.Received("RCPT TO:<bob@example.com>"));
+					Assert.True(objPeer.Received("Hello Bob."));
+				}
+				Assert.Equal(2, objStartTls12.Lines.Count(l => l == "EHLO agent.example.com"));
+			}
+		}
+
+		[Fact]
+		public void ServerAlertAndExpiredCertificateEndInTheLog()
+		{
+			using (Process objRefusing = OpenSsl.Server("127.0.0.46", 465, "-tls1_2 -cipher ECDHE-RSA-AES256-GCM-SHA384"))
+			using (Process objExpired = OpenSsl.Server("127.0.0.47", 465, "-tls1_2", OpenSsl.ExpiredCertificate))
+			{
+				string strAlert, strExpired;
+				using (new Agent(
+					Agent.Queue("Alert", out strAlert, "SMTPHost", "127.0.0.46", "SMTPPort", "465", "TLS", "2"),
+					Agent.Queue("Expired", out strExpired, "SMTPHost", "127.0.0.47", "SMTPPort", "465", "TLS", "2")))
+				{
+					Agent.Drop(strAlert, "1", Agent.Message());
+					Agent.Drop(strExpired, "2", Agent.Message());
+					Agent.Wait(() => Agent.Files(strAlert, "*.eam-next").Length == 1 && Agent.Files(strExpired, "*.eam-next").Length == 1, "deferred messages");
+				}
+				Assert.Contains("FAILURE: Fatal alert received from the server: handshake_failure.", Agent.Log(strAlert));
+				Assert.Contains("FAILURE: The server certificate has expired.", Agent.Log(strExpired));
+			}
+		}
+
+		[Fact]
+		public void Pop3OverTlsRetrievesMessageLargerThanOneRecord()
+		{
+			using (Pop3Peer objPeer = new Pop3Peer("127.0.0.99", 995, "-tls1_2"))
+			{
+				string strMessage = "Subject: large\r\n\r\n" + string.Join("\r\n", Enumerable.Repeat(new string('y', 70), 400));
+				objPeer.Messages.Add(strMessage);
+				string strQueue;
+				using (new Agent(Agent.Queue("Secure", out strQueue, "POP3", "True", "POP3Host", "127.0.0.99", "POP3Port", "99512",
+					"POP3Username", "carol", "POP3Password", Convert.ToBase64String(Encoding.UTF8.GetBytes("pw")))))
+				{
+					Agent.Wait(() => Agent.Files(Path.Combine(strQueue, "Incoming"), "*.eam-rcv").Length == 1, "the message in Incoming");
+				}
+				Assert.Equal(strMessage + "\r\n", File.ReadAllText(Agent.Files(Path.Combine(strQueue, "Incoming"), "*.eam-rcv")[0]));
+				Assert.True(objPeer.Received("USER carol") && objPeer.Received("DELE 1"));
+			}
+		}
+	}
+}
