@@ -46,9 +46,9 @@ namespace EmailAgent.Tests
 			File.Move(Path.Combine(strQueuePath, strFile + ".tmp"), Path.Combine(strQueuePath, strFile + ".eam-n0"));
 		}
 
-		public static string Message(string strFrom = "alice@example.com", string strTo = "bob@example.com", string strHeader = "")
+		public static string Message(string strTo = "bob@example.com", string strHeader = "")
 		{
-			return strHeader + "EHLO agent.example.com\nMAIL FROM:<" + strFrom + ">\nRCPT TO:<" + strTo + ">\nDATA\nSubject: test\n\nHello Bob.\n.\nQUIT\n";
+			return strHeader + "EHLO agent.example.com\nMAIL FROM:<alice@example.com>\nRCPT TO:<" + strTo + ">\nDATA\nSubject: test\n\nHello Bob.\n.\nQUIT\n";
 		}
 
 		public static string[] Files(string strFolder, string strPattern)
