@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace Evneno.EmailAgent
@@ -37,6 +38,7 @@ namespace Evneno.EmailAgent
 		private    String m_strError;
 
 		private String[] m_arrResults;
+		private static RandomNumberGenerator m_objRandom = RandomNumberGenerator.Create();
 
 		/// <summary>
 		///		Set when a return code from DNS server was received	
@@ -91,8 +93,8 @@ namespace Evneno.EmailAgent
 			byte[] message = new byte[ 512 ];
 			int i = 0;
 
-			message[ i++ ] = (byte)strHost[ 0 ];
-			message[ i++ ] = (byte)strHost[ 1 ];
+			m_objRandom.GetBytes( message, 0, 2 );	// random query ID
+			i += 2;
 			message[ i++ ] = 1;	//rd =1
 			message[ i++ ] = 0;
 			message[ i++ ] = 0;
@@ -141,7 +143,8 @@ namespace Evneno.EmailAgent
 				IPEndPoint endPoint = new IPEndPoint( dnsAddress, m_nDnsPort );
 				socket = new Socket( AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp );
 				socket.SetSocketOption( SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, m_nTimeout );
-				socket.SendTo( buffer, nLen, SocketFlags.None, endPoint );
+				socket.Connect( endPoint );	// only the server's replies come in
+				socket.Send( buffer, nLen, SocketFlags.None );
 
 				byte[] bytes = new byte[ 512 ];
 				socket.Receive( bytes );
@@ -149,6 +152,7 @@ namespace Evneno.EmailAgent
 				// check the response
 				if( bytes[ 0 ] == buffer[ 0 ] && bytes[ 1 ] == buffer[ 1 ] )
 					return ProcessResponse( bytes );
+				m_strError = "The reply does not match the query (DNS address " + dnsAddress + ")";
 			}
 			catch( Exception x )
 			{
@@ -160,7 +164,7 @@ namespace Evneno.EmailAgent
 				if( socket != null )
 					socket.Close();
 			}
-			return true;
+			return false;
 		}
 
 		//DNS messages have a fixed header format
@@ -184,6 +188,13 @@ namespace Evneno.EmailAgent
 			int nAnswers = GetShort( message, 6 );
 			int nAuthorityRecs = GetShort( message, 8 );
 			int nOtherRecs = GetShort( message, 10 );
+
+			// server failure, refusal or a truncated reply without answers: ask the next server
+			if( ( nReturnCode != 0 && nReturnCode != 3 ) || ( m_bTruncated && nAnswers == 0 ) )
+			{
+				m_strError = "Return code " + nReturnCode + ( m_bTruncated ? ", truncated reply" : "" );
+				return false;
+			}
 
 			int nPosition = 12;
 
@@ -298,9 +309,9 @@ namespace Evneno.EmailAgent
 			}
 		}
 
-		private static Int16 GetShort( Byte[] message, int position )
+		private static UInt16 GetShort( Byte[] message, int position )
 		{
-			return (Int16)( ( message[ position ] << 8 ) | message[ position + 1 ] );
+			return (UInt16)( ( message[ position ] << 8 ) | message[ position + 1 ] );
 		}
 
 		private static Int32 GetInt( Byte[] message, int position )
