@@ -432,6 +432,8 @@ namespace Evneno.EmailAgent
 					
 					if (sz == ".\r\n") 
 						break;
+					if (sz.Length == 0)
+						throw new QueueException(QueueError.QM_RECEIVED, "Connection closed while retrieving message " + rhs.number + ".");
 
 					ret.message += sz;
 				}
@@ -1541,11 +1543,10 @@ namespace Evneno.EmailAgent
 				{
 					m_nPOP3Status = STATUS_THREAD_ACTIVE;
 					
+					Pop3 objPop3 = null;
 					try
 					{
 						TraceWrite("Connecting to POP3 host " + m_strPOP3Host + " on port " + m_nPOP3Port.ToString() + ".", DEBUG_FLAG_POP3CONNECT);
-						
-						Pop3 objPop3;
 						
 						if (m_nPOP3Port == 995 || m_nPOP3Port == 99512) // secure connection
 							objPop3 = new Pop3Ssl();
@@ -1578,7 +1579,8 @@ namespace Evneno.EmailAgent
 								strLog += " Original-Recipient=" + sOriginalRecipient;
 
 							LogMessage(QueueError.QM_SUCCESSPOP3, strLog, null);
-							objPop3.Delete(objMsg);
+							if (strFile != null)
+								objPop3.Delete(objMsg);
 
 							if (Stopping)
 								break;
@@ -1589,6 +1591,11 @@ namespace Evneno.EmailAgent
 					catch (Exception e)
 					{
 						LogMessage(QueueError.QM_SYSTEM, "POP3 Error with host " + m_strPOP3Host + ": " + e.Message, null);
+					}
+					finally
+					{
+						if (objPop3 != null)
+							objPop3.Close();
 					}
 
 					m_nPOP3Status = STATUS_THREAD_IDLE;

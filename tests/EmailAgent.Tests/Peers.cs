@@ -323,6 +323,7 @@ namespace EmailAgent.Tests
 	{
 		public readonly List<string> Messages = new List<string>();
 		public string Greeting = "+OK POP3 ready";
+		public string HangUpOn;	// a command after whose first reply line the peer closes the connection
 
 		public Pop3Peer(string strAddress = "127.0.0.1", int nPort = 0, string strTlsOptions = null) : base(strAddress, nPort, strTlsOptions)
 		{
@@ -335,6 +336,12 @@ namespace EmailAgent.Tests
 			while ((strLine = ReadLine(c)) != null)
 			{
 				string[] arrWords = strLine.Split(' ');
+				if (arrWords[0] == HangUpOn)
+				{
+					Send(c, "+OK");
+					c.m_objClient.Close();
+					return;
+				}
 				if (arrWords[0] == "LIST")
 				{
 					Send(c, "+OK");

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -152,23 +154,37 @@ namespace EmailAgent.Tests
 		}
 
 		[Fact]
-		public void PollsPop3MailboxIntoIncoming()
+		public void PollsPop3MailboxIntoIncomingAndKeepsWhatItCouldNotSave()
 		{
 			using (Pop3Peer objPlain = new Pop3Peer())
 			using (Pop3Peer objApop = new Pop3Peer())
+			using (Pop3Peer objUnsaved = new Pop3Peer())
+			using (Pop3Peer objCut = new Pop3Peer { HangUpOn = "RETR" })
 			{
 				objPlain.Messages.Add("Subject: hello\r\n\r\nJust a note.");
 				objApop.Greeting = "+OK POP3 ready <1896.697170952@dbc.mtview.ca.us>";
 				objApop.Messages.Add("Subject: Undelivered Mail\r\n\r\nDelivery to the following recipient failed:\r\n<bob@example.com>");
-				string strPlain, strApop;
+				objUnsaved.Messages.Add("Subject: kept\r\n\r\nStays on the server.");
+				objCut.Messages.Add("Subject: cut\r\n\r\nNever ends.");
+				string strPlain, strApop, strUnsaved, strCut;
+				string strUnsavedQueue = Agent.Queue("Unsaved", out strUnsaved, "POP3", "True", "POP3Host", "127.0.0.1", "POP3Port", objUnsaved.Port.ToString(),
+					"POP3Username", "carol", "POP3Password", Base64("pw"));
+				// A file where the Incoming folder should be: the message can't be saved
+				Directory.CreateDirectory(Path.Combine(strUnsaved, "Log"));
+				File.WriteAllText(Path.Combine(strUnsaved, "Incoming"), "");
 				using (new Agent(
 					Agent.Queue("Plain", out strPlain, "POP3", "True", "POP3Host", "127.0.0.1", "POP3Port", objPlain.Port.ToString(),
 						"POP3Username", "carol", "POP3Password", Base64("pw"), "LogPOP3", "True"),
 					Agent.Queue("Apop", out strApop, "POP3", "True", "POP3Host", "127.0.0.1", "POP3Port", objApop.Port.ToString(),
-						"POP3Username", "mrose", "POP3Password", Base64("tanstaaf"), "LogPOP3", "True")))
+						"POP3Username", "mrose", "POP3Password", Base64("tanstaaf"), "LogPOP3", "True"),
+					strUnsavedQueue,
+					Agent.Queue("Cut", out strCut, "POP3", "True", "POP3Host", "127.0.0.1", "POP3Port", objCut.Port.ToString(),
+						"POP3Username", "carol", "POP3Password", Base64("pw"))))
 				{
-					Agent.Wait(() => objPlain.Received("QUIT") && objApop.Received("QUIT"), "both mailboxes polled");
+					Agent.Wait(() => objPlain.Received("QUIT") && objApop.Received("QUIT") && objUnsaved.Received("QUIT") && Agent.Log(strCut).Contains("POP3 Error"), "the mailboxes polled");
 				}
+				Assert.False(objUnsaved.Received("DELE 1"));
+				Assert.Contains("Error downloading POP3 message", Agent.Log(strUnsaved));
 				Assert.True(objPlain.Received("USER carol") && objPlain.Received("PASS pw") && objPlain.Received("DELE 1"));
 				Assert.True(objApop.Received("APOP mrose c4c9334bac560ecc979e58001b3e22fb") && objApop.Received("DELE 1"));
 
