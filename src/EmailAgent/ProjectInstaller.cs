@@ -76,6 +76,7 @@ namespace EmailAgent
 		{
 			RegistryKey subkeyEam = Registry.ClassesRoot.CreateSubKey( ext );
 			subkeyEam.SetValue(null, classname );
+			subkeyEam.Close();
 
 			RegistryKey subkeyEamNewFile = Registry.ClassesRoot.CreateSubKey( classname );
 			subkeyEamNewFile.SetValue(null, descr );
@@ -84,9 +85,12 @@ namespace EmailAgent
 
 			RegistryKey subkeyEamNewFileIcon = subkeyEamNewFile.CreateSubKey( "DefaultIcon" );
 			subkeyEamNewFileIcon.SetValue( null, Assembly.GetExecutingAssembly().Location + "," + nIconNum.ToString() );
+			subkeyEamNewFileIcon.Close();
 
 			RegistryKey subkeyEamNewFileCommand = subkeyEamNewFile.CreateSubKey( "shell\\open\\command" );
 			subkeyEamNewFileCommand.SetValue( null, command );
+			subkeyEamNewFileCommand.Close();
+			subkeyEamNewFile.Close();
 		}
 
 		private void serviceInstaller1_AfterUninstall( object sender, InstallEventArgs e )

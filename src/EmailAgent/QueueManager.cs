@@ -1204,6 +1204,7 @@ namespace Evneno.EmailAgent
             // Everything is now TLS capable. It just depends how do we connect :-)
             // We'll connect plain TCP and them upgrade to TLS if requested.
             // Initialize TLS reference
+            objCtx.Close();
             objCtx.m_tcp = new TcpClient();
             objCtx.m_tls = null;
 
@@ -1220,7 +1221,7 @@ namespace Evneno.EmailAgent
 					if (nTimeout > 0)
 					{
 						int nSecs = nTimeout;
-						int nMicroSecs = 0;
+						int nMicroSecs = nTimeout;
 
 						if (nTimeout > 1000000)
 						{
@@ -1624,7 +1625,7 @@ namespace Evneno.EmailAgent
 				int nSecond = int.Parse(strFilename.Substring(13, 2));
 	
 				DateTime dtOrig = new DateTime(nYear, nMonth, nDay, nHour, nMinute, nSecond);
-				TimeSpan ts = new TimeSpan(0, m_nCancelAfter, 0);
+				TimeSpan ts = new TimeSpan(0, 0, m_nCancelAfter);
 	
 				if (DateTime.Now > dtOrig + ts)
 					return true;
@@ -1803,8 +1804,7 @@ namespace Evneno.EmailAgent
 			}	
 			catch (Exception e)
 			{
-				if (objMgr != null)
-					objMgr.WriteToEventLog("Error reading configuration file: " + e.Message);
+				(objMgr ?? new QueueManager(null)).WriteToEventLog("Error reading configuration file: " + e.Message);
 			}
 		}
 

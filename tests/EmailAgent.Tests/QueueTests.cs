@@ -41,22 +41,27 @@ namespace EmailAgent.Tests
 		}
 
 		[Fact]
-		public void DefersOnTemporaryErrorsAndTriesTheNextHost()
+		public void DefersOnTemporaryErrorsAndSilenceAndTriesTheNextHost()
 		{
 			using (SmtpPeer objPeer = new SmtpPeer())
 			{
 				objPeer.Replies["RCPT TO:<busy@"] = "451 4.3.0 Try again later";
 				string strPort = objPeer.Port.ToString(), strClosedPort = OpenSsl.FreePort("127.0.0.1").ToString();
-				string strBusy, strDown, strSecond;
+				// Takes connections into its backlog and never answers
+				TcpListener objSilent = new TcpListener(IPAddress.Loopback, 0);
+				objSilent.Start();
+				string strBusy, strDown, strSecond, strSilent;
 				using (new Agent(
 					Agent.Queue("Busy", out strBusy, "SMTPHost", "127.0.0.1", "SMTPPort", strPort, "RepeatAfter", "30"),
 					Agent.Queue("Down", out strDown, "SMTPHost", "127.0.0.1", "SMTPPort", strClosedPort),
-					Agent.Queue("Second", out strSecond, "SMTPHost", "127.0.0.2, 127.0.0.1", "SMTPPort", strPort)))
+					Agent.Queue("Second", out strSecond, "SMTPHost", "127.0.0.2, 127.0.0.1", "SMTPPort", strPort),
+					Agent.Queue("Silent", out strSilent, "SMTPHost", "127.0.0.1", "SMTPPort", ((IPEndPoint)objSilent.LocalEndpoint).Port.ToString(), "Timeout", "1")))
 				{
 					Agent.Drop(strBusy, "1", Agent.Message(strTo: "busy@example.com"));
 					Agent.Drop(strDown, "2", Agent.Message());
 					Agent.Drop(strSecond, "3", Agent.Message(strTo: "second@example.com"));
-					Agent.Wait(() => Agent.Files(strBusy, "*.eam-next").Length == 1 && Agent.Files(strDown, "*.eam-next").Length == 1, "deferred messages");
+					Agent.Drop(strSilent, "4", Agent.Message());
+					Agent.Wait(() => new[] { strBusy, strDown, strSilent }.All(p => Agent.Files(p, "*.eam-next").Length == 1), "deferred messages");
 					Agent.Wait(() => Agent.Files(Path.Combine(strSecond, "Sent"), "*.eam-new").Length == 1, "the message through the second host");
 				}
 				DateTime dtNext = File.GetLastWriteTime(Agent.Files(strBusy, "*.eam-next")[0]);
@@ -64,6 +69,8 @@ namespace EmailAgent.Tests
 				Assert.Contains("451 4.3.0 Try again later", Agent.Log(strBusy));
 				Assert.Contains("FAILURE: SMTP error connecting to 127.0.0.1 on Port " + strClosedPort, Agent.Log(strDown));
 				Assert.True(objPeer.Received("RCPT TO:<second@example.com>"));
+				Assert.Contains("FAILURE", Agent.Log(strSilent));
+				objSilent.Stop();
 			}
 		}
 
@@ -74,7 +81,7 @@ namespace EmailAgent.Tests
 			using (new Agent(Agent.Queue("Bad", out strQueue, "SMTPHost", "127.0.0.1", "SMTPPort", OpenSsl.FreePort("127.0.0.1").ToString(), "CancelSending", "1")))
 			{
 				Agent.Drop(strQueue, "short", "EHLO agent.example.com\nMAIL FROM:<alice@example.com>\nRC\nDATA\n");
-				Agent.Drop(strQueue, "old", Agent.Message(), DateTime.Now.AddHours(-2));
+				Agent.Drop(strQueue, "old", Agent.Message(), DateTime.Now.AddMinutes(-2));
 				Agent.Wait(() => Agent.Files(Path.Combine(strQueue, "Failed"), "*.eam-new").Length == 2, "failed messages");
 			}
 			string strLog = Agent.Log(strQueue);
