@@ -926,6 +926,58 @@ namespace Evneno.Email
 			rsa.ImportParameters(rsaParameters);
 			return rsa.VerifyHash(blob.m_pBuffer,bSigSHA256 ? CryptoConfig.MapNameToOID("SHA256") : CryptoConfig.MapNameToOID("SHA1"), Signature.m_pBuffer);
 		}
+
+		// The server's certificate must chain to a trusted root and name the host (RFC 6125):
+		// a DNS name or IP address of its subjectAltName, or without one its common name
+		public static void ValidateCertificate(TlsBlob[] Certs, string strHost)
+		{
+			X509Certificate2 certificate = new X509Certificate2(Certs[0].m_pBuffer);
+			X509Chain chain = new X509Chain();
+			chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+			for (int i = 1; i < Certs.Length && !ReferenceEquals(Certs[i], null); i++)
+				chain.ChainPolicy.ExtraStore.Add(new X509Certificate2(Certs[i].m_pBuffer));
+			if (!chain.Build(certificate))
+				throw new TlsException("The server certificate is not trusted.", TlsExceptionType.tls, TlsExceptionLocation.tlsErrorCertContext);
+
+			System.Net.IPAddress address;
+			bool bIP = System.Net.IPAddress.TryParse(strHost, out address);
+			foreach (X509Extension extension in certificate.Extensions)
+			{
+				if (extension.Oid.Value != "2.5.29.17")
+					continue;
+				// SEQUENCE of GeneralName: [2] dNSName, [7] iPAddress
+				byte[] b = extension.RawData;
+				int p = b[1] > 0x80 ? 2 + (b[1] & 0x7F) : 2;
+				while (p < b.Length)
+				{
+					int nTag = b[p++], nLen = b[p++];
+					if (nLen > 0x80)
+					{
+						int nBytes = nLen & 0x7F;
+						for (nLen = 0; nBytes > 0; nBytes--)
+							nLen = (nLen << 8) | b[p++];
+					}
+					byte[] value = new byte[nLen];
+					Array.Copy(b, p, value, 0, nLen);
+					p += nLen;
+					if (nTag == 0x82 && !bIP && MatchesHost(Encoding.ASCII.GetString(value), strHost))
+						return;
+					if (nTag == 0x87 && bIP && address.Equals(new System.Net.IPAddress(value)))
+						return;
+				}
+				throw new TlsException("The server certificate does not name " + strHost + ".", TlsExceptionType.tls, TlsExceptionLocation.tlsErrorCertContext);
+			}
+			if (bIP || !MatchesHost(certificate.GetNameInfo(X509NameType.SimpleName, false), strHost))
+				throw new TlsException("The server certificate does not name " + strHost + ".", TlsExceptionType.tls, TlsExceptionLocation.tlsErrorCertContext);
+		}
+
+		// A wildcard stands for the whole first label only
+		private static bool MatchesHost(string strName, string strHost)
+		{
+			if (strName.StartsWith("*.") && strHost.IndexOf('.') > 0)
+				strHost = "*" + strHost.Substring(strHost.IndexOf('.'));
+			return string.Compare(strName, strHost, StringComparison.OrdinalIgnoreCase) == 0;
+		}
         
 		public override string ToString()
 		{

@@ -11,6 +11,7 @@ namespace Evneno.Email
     internal class TlsManager
     {
         internal string m_bstrError = "";
+        internal string m_strHost; // the name or address that the server's certificate must show
         internal static ushort TLS_VERSION_1_0 = 0x0301;
         internal static ushort TLS_VERSION_1_2 = 0x0303;
         private const int TLS_MAX_CERTS = 5;
@@ -516,6 +517,8 @@ namespace Evneno.Email
                 strpubkey.Append(pubkey);
                 EncPreMaster.AppendVector(strpubkey,1);
             }
+            TlsBlob.ValidateCertificate(m_objServerCerts, m_strHost);
+
             // Generate Master Key
             m_objMasterSecret = m_fnPRF(PreMasterSecret, "master secret", m_objClientRandom + m_objServerRandom, 48);
 

@@ -499,8 +499,10 @@ namespace Evneno.EmailAgent
 				base.Connect(server, port);
 
 				m_objTls.SetSocket(Client);
+				m_objTls.m_strHost = server;
 
-				m_objTls.DoHandshake();
+				if (m_objTls.DoHandshake() == false)
+					throw new QueueException(QueueError.QM_RECEIVED, m_objTls.m_bstrError);
 
 
 				string sz, szCommand;
@@ -1257,6 +1259,7 @@ namespace Evneno.EmailAgent
                 {
                     objCtx.m_tls = new Evneno.Email.TlsManager();
                     objCtx.m_tls.SetSocket(objCtx.Sock);
+                    objCtx.m_tls.m_strHost = objCtx.m_host;
 
                     // Default is 1.2
                     objCtx.m_tls.SetTlsVersion (nTls == 1 ? Evneno.Email.TlsManager.TLS_VERSION_1_0 : Evneno.Email.TlsManager.TLS_VERSION_1_2);
@@ -1286,6 +1289,7 @@ namespace Evneno.EmailAgent
 
                     objCtx.m_tls = new Evneno.Email.TlsManager();
                     objCtx.m_tls.SetSocket(objCtx.Sock);
+                    objCtx.m_tls.m_strHost = objCtx.m_host;
 
                     // Default is 1.2
                     objCtx.m_tls.SetTlsVersion(nTls == 1 ? Evneno.Email.TlsManager.TLS_VERSION_1_0 : Evneno.Email.TlsManager.TLS_VERSION_1_2);

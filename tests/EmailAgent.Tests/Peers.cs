@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Evneno.EmailAgent;
@@ -88,16 +89,28 @@ namespace EmailAgent.Tests
 
 		public static string Certificate { get { return Path.Combine(s_strFolder.Value, "cert.pem"); } }
 		public static string ExpiredCertificate { get { return Path.Combine(s_strFolder.Value, "old.pem"); } }
+		public static string UntrustedCertificate { get { return Path.Combine(s_strFolder.Value, "self.pem"); } }
 
+		// cert.pem names the loopback addresses that the tests' TLS peers use, and chains to a test CA
 		static string MakeCertificates()
 		{
 			string strFolder = Path.Combine(Path.GetTempPath(), "eacert-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(strFolder);
 			File.WriteAllText(Path.Combine(strFolder, "ca.cnf"), "[ca]\ndefault_ca=d\n[d]\ndatabase=index.txt\nserial=serial\nnew_certs_dir=.\ndefault_md=sha256\npolicy=p\n[p]\ncommonName=supplied\n");
 			File.WriteAllText(Path.Combine(strFolder, "index.txt"), "");
-			Run(strFolder, "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -keyout key.pem -out cert.pem");
+			Run(strFolder, "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=EmailAgentTestCA -keyout ca.key -out ca.pem");
+			Run(strFolder, "req -x509 -CA ca.pem -CAkey ca.key -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -keyout key.pem -out cert.pem " +
+				"-addext subjectAltName=DNS:localhost,IP:127.0.0.1,IP:127.0.0.45,IP:127.0.0.99");
+			Run(strFolder, "req -x509 -key key.pem -days 2 -subj /CN=localhost -out self.pem");
 			Run(strFolder, "req -new -key key.pem -subj /CN=localhost -out old.csr");
 			Run(strFolder, "ca -batch -config ca.cnf -selfsign -create_serial -keyfile key.pem -in old.csr -startdate 20000101000000Z -enddate 20010101000000Z -out old.pem");
+
+			// Mono keeps the user's trust store under XDG_CONFIG_HOME: this folder's, for this process alone
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", strFolder);
+			X509Store objStore = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+			objStore.Open(OpenFlags.ReadWrite);
+			objStore.Add(new X509Certificate2(Path.Combine(strFolder, "ca.pem")));
+			objStore.Close();
 			return strFolder;
 		}
 
@@ -121,7 +134,7 @@ namespace EmailAgent.Tests
 			Process p = Process.Start(psi);
 			p.ErrorDataReceived += delegate { };
 			p.BeginErrorReadLine();
-			Agent.Wait(() => IsListening(nPort) || p.HasExited, "openssl s_server");
+			Agent.Wait(() => IsListening(strAddress, nPort) || p.HasExited, "openssl s_server");
 			return p;
 		}
 
@@ -135,11 +148,12 @@ namespace EmailAgent.Tests
 			return nPort;
 		}
 
-		// A socket in the LISTEN state on the port
-		static bool IsListening(int nPort)
+		// A socket in the LISTEN state on the address and port (in /proc/net/tcp the address's bytes are reversed)
+		static bool IsListening(string strAddress, int nPort)
 		{
+			string strLocal = string.Concat(IPAddress.Parse(strAddress).GetAddressBytes().Reverse().Select(b => b.ToString("X2"))) + ":" + nPort.ToString("X4");
 			return File.ReadAllLines("/proc/net/tcp").Skip(1).Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-				.Any(f => f[3] == "0A" && f[1].EndsWith(":" + nPort.ToString("X4")));
+				.Any(f => f[3] == "0A" && f[1] == strLocal);
 		}
 	}
 

@@ -27,6 +27,7 @@ namespace EmailAgent.Tests
 			{
 				TlsManager objTls = new TlsManager();
 				objTls.SetSocket(objClient.Client);
+				objTls.m_strHost = "127.0.0.1";
 				objTls.SetTlsVersion((ushort)nVersion);
 				Assert.True(objTls.DoHandshake(), objTls.m_bstrError);
 				Assert.Equal(nSuite, (int)objTls.m_nCipherSuite);
@@ -65,38 +66,46 @@ namespace EmailAgent.Tests
 		}
 
 		[Fact]
-		public void ServerAlertAndExpiredCertificateEndInTheLog()
+		public void ServerAlertAndBadCertificatesEndInTheLog()
 		{
 			using (Process objRefusing = OpenSsl.Server("127.0.0.46", 465, "-tls1_2 -cipher ECDHE-RSA-AES256-GCM-SHA384"))
 			using (Process objExpired = OpenSsl.Server("127.0.0.47", 465, "-tls1_2", OpenSsl.ExpiredCertificate))
+			using (Process objUntrusted = OpenSsl.Server("127.0.0.48", 465, "-tls1_2", OpenSsl.UntrustedCertificate))
+			using (Process objOtherHost = OpenSsl.Server("127.0.0.49", 465, "-tls1_2"))
 			{
-				string strAlert, strExpired;
-				using (new Agent(
-					Agent.Queue("Alert", out strAlert, "SMTPHost", "127.0.0.46", "SMTPPort", "465", "TLS", "2"),
-					Agent.Queue("Expired", out strExpired, "SMTPHost", "127.0.0.47", "SMTPPort", "465", "TLS", "2")))
+				string[] arrHosts = { "127.0.0.46", "127.0.0.47", "127.0.0.48", "127.0.0.49" };
+				string[] arrPaths = new string[arrHosts.Length];
+				using (new Agent(arrHosts.Select((h, i) => Agent.Queue("Q" + i, out arrPaths[i], "SMTPHost", h, "SMTPPort", "465", "TLS", "2")).ToArray()))
 				{
-					Agent.Drop(strAlert, "1", Agent.Message());
-					Agent.Drop(strExpired, "2", Agent.Message());
-					Agent.Wait(() => Agent.Files(strAlert, "*.eam-next").Length == 1 && Agent.Files(strExpired, "*.eam-next").Length == 1, "deferred messages");
+					foreach (string strPath in arrPaths)
+						Agent.Drop(strPath, "1", Agent.Message());
+					Agent.Wait(() => arrPaths.All(p => Agent.Files(p, "*.eam-next").Length == 1), "deferred messages");
 				}
-				Assert.Contains("FAILURE: Fatal alert received from the server: handshake_failure.", Agent.Log(strAlert));
-				Assert.Contains("FAILURE: The server certificate has expired.", Agent.Log(strExpired));
+				Assert.Contains("FAILURE: Fatal alert received from the server: handshake_failure.", Agent.Log(arrPaths[0]));
+				Assert.Contains("FAILURE: The server certificate has expired.", Agent.Log(arrPaths[1]));
+				Assert.Contains("FAILURE: The server certificate is not trusted.", Agent.Log(arrPaths[2]));
+				Assert.Contains("FAILURE: The server certificate does not name 127.0.0.49.", Agent.Log(arrPaths[3]));
 			}
 		}
 
 		[Fact]
-		public void Pop3OverTlsRetrievesMessageLargerThanOneRecord()
+		public void Pop3OverTlsRetrievesMessageLargerThanOneRecordFromTheNamedHostOnly()
 		{
 			using (Pop3Peer objPeer = new Pop3Peer("127.0.0.99", 995, "-tls1_2"))
+			using (Pop3Peer objOtherHost = new Pop3Peer("127.0.0.98", 995, "-tls1_2"))
 			{
 				string strMessage = "Subject: large\r\n\r\n" + string.Join("\r\n", Enumerable.Repeat(new string('y', 70), 400));
 				objPeer.Messages.Add(strMessage);
-				string strQueue;
+				string strQueue, strOther;
 				using (new Agent(Agent.Queue("Secure", out strQueue, "POP3", "True", "POP3Host", "127.0.0.99", "POP3Port", "99512",
+					"POP3Username", "carol", "POP3Password", Convert.ToBase64String(Encoding.UTF8.GetBytes("pw"))),
+					Agent.Queue("Other", out strOther, "POP3", "True", "POP3Host", "127.0.0.98", "POP3Port", "995",
 					"POP3Username", "carol", "POP3Password", Convert.ToBase64String(Encoding.UTF8.GetBytes("pw")))))
 				{
-					Agent.Wait(() => Agent.Files(Path.Combine(strQueue, "Incoming"), "*.eam-rcv").Length == 1, "the message in Incoming");
+					Agent.Wait(() => Agent.Files(Path.Combine(strQueue, "Incoming"), "*.eam-rcv").Length == 1 && Agent.Log(strOther).Length > 0, "the message in Incoming");
 				}
+				Assert.Contains("POP3 Error with host 127.0.0.98: The server certificate does not name 127.0.0.98.", Agent.Log(strOther));
+				Assert.False(objOtherHost.Received("USER carol"));
 				Assert.Equal(strMessage + "\r\n", File.ReadAllText(Agent.Files(Path.Combine(strQueue, "Incoming"), "*.eam-rcv")[0]));
 				Assert.True(objPeer.Received("USER carol") && objPeer.Received("DELE 1"));
 			}
