@@ -88,6 +88,7 @@ namespace Evneno.Email
              * Get random data to serve as private key.
              */
             rand.GetBytes(buf);
+            rand.Dispose();
 
             byte[] tmp = new byte[buf.Length + 1];
             System.Array.Copy(buf, tmp, buf.Length);

@@ -115,7 +115,8 @@ namespace Evneno.Email
                     using (CryptoStream objCryptoStream = new CryptoStream(objMemoryStream, objDecryptor, CryptoStreamMode.Read))
                     {
                         byte[] pData = new byte[Data.Length];
-                        objCryptoStream.Read(pData, 0, pData.Length);
+                        for (int nRead = 0, n = 1; nRead < pData.Length && n > 0; nRead += n)
+                            n = objCryptoStream.Read(pData, nRead, pData.Length - nRead);
                         int cb = pData.Length;
                         bool bCheck = true;
                         int iptr = cb - 1;
@@ -172,7 +173,8 @@ namespace Evneno.Email
                     using (CryptoStream objCryptoStream = new CryptoStream(objMemoryStream, objDecryptor, CryptoStreamMode.Read))
                     {
                         byte[] pData = new byte[Data.Length];
-                        objCryptoStream.Read(pData, 0, pData.Length);
+                        for (int nRead = 0, n = 1; nRead < pData.Length && n > 0; nRead += n)
+                            n = objCryptoStream.Read(pData, nRead, pData.Length - nRead);
                         int cb = pData.Length;
                         bool bCheck = true;
                         int iptr = cb - 1;

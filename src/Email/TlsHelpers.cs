@@ -818,6 +818,7 @@ namespace Evneno.Email
 			blob.Alloc(32);
 					
 			rand.GetBytes(blob.m_pBuffer);	
+			rand.Dispose();
 
 			DateTime dt1970 = new DateTime(1970,1,1,0,0,0,0);
 			TimeSpan span = DateTime.Now.ToUniversalTime() - dt1970;
@@ -835,6 +836,7 @@ namespace Evneno.Email
 			blob.Alloc(size);
 					
 			rand.GetBytes(blob.m_pBuffer);	
+			rand.Dispose();
 								
 			return blob;
 		}

@@ -18,7 +18,6 @@ namespace Evneno.Email
         private const int DEFAULT_BUFLEN = 64000;
         private TlsCipherSpec[] m_arrSupportedCiphers = new TlsCipherSpec[]
         {
-            new TlsCipherSpec(0x0004, TlsCipherAlgorithm.RC4, TlsMacAlgorithm.MD5, 16, 16, 0),
             new TlsCipherSpec(0x000A, TlsCipherAlgorithm.TripleDES, TlsMacAlgorithm.SHA, 24, 21, 8),
             new TlsCipherSpec(0x002F, TlsCipherAlgorithm.AES, TlsMacAlgorithm.SHA, 16, 16, 16),
             new TlsCipherSpec(0x0035, TlsCipherAlgorithm.AES, TlsMacAlgorithm.SHA, 32, 32, 16)
@@ -797,6 +796,10 @@ namespace Evneno.Email
                 {
                     objData.Append(buf, 0, nRetVal);
                 }
+                else if (objData.Length > 0)
+                {
+                    throw new TlsException("The server closed the connection inside a record.", TlsExceptionType.winsock, TlsExceptionLocation.tlsErrorRecv);
+                }
             } while (!AreAllEnvelopesLoaded(objData));
 
             if (objData.Length == 0)
@@ -1254,6 +1257,10 @@ namespace Evneno.Email
                 if (nRetVal > 0)
                 {
                     objData.Append(buf, 0, nRetVal);
+                }
+                else if (objData.Length > 0)
+                {
+                    throw new TlsException("The server closed the connection inside a record.", TlsExceptionType.winsock, TlsExceptionLocation.tlsErrorRecv);
                 }
             } while (!AreAllEnvelopesLoaded(objData));
 

@@ -2,8 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Evneno.Email;
 using Xunit;
 
@@ -86,6 +88,36 @@ namespace EmailAgent.Tests
 				Assert.Contains("FAILURE: The server certificate is not trusted.", Agent.Log(arrPaths[2]));
 				Assert.Contains("FAILURE: The server certificate does not name 127.0.0.49.", Agent.Log(arrPaths[3]));
 			}
+		}
+
+		[Fact]
+		public void OffersNoRc4AndFailsWhenTheServerHangsUpInsideARecord()
+		{
+			TcpListener objListener = new TcpListener(IPAddress.Loopback, 0);
+			objListener.Start();
+			using (TcpClient objClient = new TcpClient("127.0.0.1", ((IPEndPoint)objListener.LocalEndpoint).Port))
+			using (TcpClient objServer = objListener.AcceptTcpClient())
+			{
+				TlsManager objTls = new TlsManager();
+				objTls.SetSocket(objClient.Client);
+				objTls.m_strHost = "127.0.0.1";
+				objTls.SetTlsVersion(TlsManager.TLS_VERSION_1_0);
+				Task<bool> objHandshake = Task.Run(() => objTls.DoHandshake());
+
+				// ClientHello: record and handshake headers, version, random, empty session ID, then the suites
+				byte[] b = new byte[1024];
+				objServer.GetStream().Read(b, 0, b.Length);
+				for (int i = 0; i < (b[44] << 8 | b[45]); i += 2)
+					Assert.NotEqual(0x0004, b[46 + i] << 8 | b[47 + i]);
+
+				// The start of a ServerHello record of 80 bytes, then the connection closes
+				objServer.GetStream().Write(new byte[] { 22, 3, 1, 0, 80, 2, 0 }, 0, 7);
+				objServer.Close();
+				Assert.True(objHandshake.Wait(10000), "the handshake ends");
+				Assert.False(objHandshake.Result);
+				Assert.Equal("The server closed the connection inside a record.", objTls.m_bstrError);
+			}
+			objListener.Stop();
 		}
 
 		[Fact]
