@@ -176,7 +176,7 @@ namespace EmailAgent.Tests
 				string strPlain, strApop, strUnsaved, strCut;
 				string strUnsavedQueue = Agent.Queue("Unsaved", out strUnsaved, "POP3", "True", "POP3Host", "127.0.0.1", "POP3Port", objUnsaved.Port.ToString(),
 					"POP3Username", "carol", "POP3Password", Base64("pw"));
-				// A file where the Incoming folder should be: the message can't be saved
+				// Its Log folder, and a file where its Incoming folder should be: the message can't be saved
 				Directory.CreateDirectory(Path.Combine(strUnsaved, "Log"));
 				File.WriteAllText(Path.Combine(strUnsaved, "Incoming"), "");
 				using (new Agent(
