@@ -6,13 +6,13 @@ namespace Evneno.Email
 {
     public class EllipticCurveCryptoProvider
     {
-        private readonly EllipticCurve _curves;
+        private readonly EllipticCurve _curve;
         private readonly EllipticCurveCalculator _calculator;
 
         public EllipticCurveCryptoProvider(string curveName)
         {
-            _curves = EllipticCurveFactory.Create(curveName);
-            _calculator = new EllipticCurveCalculator(_curves);
+            _curve = EllipticCurveFactory.Create(curveName);
+            _calculator = new EllipticCurveCalculator(_curve);
         }
 
         private void Reverse(byte[] array)
@@ -64,9 +64,9 @@ namespace Evneno.Email
             System.Array.Copy(publicKeyCopy, 0, yArr, 0, 32);
             System.Array.Copy(publicKeyCopy, 32, xArr, 0, 32);
 
-            EllipticCurvePoint otherpPubKey = new EllipticCurvePoint(new BigInteger(xArr), new BigInteger(yArr));
+            EllipticCurvePoint otherPubKey = new EllipticCurvePoint(new BigInteger(xArr), new BigInteger(yArr));
 
-            EllipticCurvePoint secret = DeriveSharedSecret(myPriv, otherpPubKey);
+            EllipticCurvePoint secret = DeriveSharedSecret(myPriv, otherPubKey);
 
             byte[] sharedSecret = new byte[32];
             byte[] x = secret.X.ToByteArray();
@@ -78,8 +78,7 @@ namespace Evneno.Email
 
         public void MakeKeyPair(out BigInteger privateKey, out EllipticCurvePoint publicKey)
         {
-            EllipticCurve curves = _curves;
-            int len = (int)(curves.LengthInBits / 8);
+            int len = _curve.LengthInBits / 8;
             
             System.Security.Cryptography.RandomNumberGenerator rand = System.Security.Cryptography.RandomNumberGenerator.Create();
             byte[] buf = new byte[len];
@@ -99,7 +98,7 @@ namespace Evneno.Email
              * Calculate the public key by performing an elliptic curve point
              * multiplication in the underlying group.
              */
-            publicKey = _calculator.ScalarMult(privateKey, curves.G);
+            publicKey = _calculator.ScalarMult(privateKey, _curve.G);
         }
 
         public EllipticCurvePoint DeriveSharedSecret(BigInteger myPrivateKey, EllipticCurvePoint otherPartyPublicKey)
@@ -122,14 +121,5 @@ namespace Evneno.Email
 
             return result;
         }
-    }
-
-    internal static class Contract
-    {
-        public static void Assert(bool b) { }
-        public static void Assert(bool b, string s) { }
-
-        public static void Requires(bool b) { }
-        public static void EndContractBlock() { }
     }
 }

@@ -502,7 +502,7 @@ namespace Evneno.Email
                 byte[] pubkey = new byte[64];
                 byte[] privkey = new byte[32];
                 //
-                EllipticCurveCryptoProvider ec = new EllipticCurveCryptoProvider("secp256r1");
+                EllipticCurveCryptoProvider ec = new EllipticCurveCryptoProvider(EllipticCurveNames.Secp256R1);
                 ec.make_key(pubkey, privkey);
                 // Calculate secret (ECDH)
                 byte[] serverkey = new byte[64];
