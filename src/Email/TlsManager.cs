@@ -489,10 +489,10 @@ namespace Evneno.Email
             {
                 PreMasterSecret.Alloc(48);
                 PreMasterSecret.InsertNumber(m_nTlsVersion, 0, 2); //TLS protocol version
-                TlsBlob ClientHelloRandom = TlsBlob.Random();
-                TlsBlob ServerHelloRandom = TlsBlob.Random();
-                PreMasterSecret.Copy(ClientHelloRandom, 2, 4, 28);
-                PreMasterSecret.Copy(ServerHelloRandom, 2 + 28, 4, 18);
+                TlsBlob Random1 = TlsBlob.Random();
+                TlsBlob Random2 = TlsBlob.Random();
+                PreMasterSecret.Copy(Random1, 2, 4, 28);
+                PreMasterSecret.Copy(Random2, 2 + 28, 4, 18);
                 EncPreMaster = TlsBlob.EncryptWithCert(m_objServerCerts[0], PreMasterSecret);
             }
             else
@@ -511,10 +511,10 @@ namespace Evneno.Email
                 //
                 PreMasterSecret.Append(secret);
                 //
-                TlsBlob strpubkey = new TlsBlob();
-                strpubkey.Append((uint)4,1);
-                strpubkey.Append(pubkey);
-                EncPreMaster.AppendVector(strpubkey,1);
+                TlsBlob pointpubkey = new TlsBlob();
+                pointpubkey.Append((uint)4,1);
+                pointpubkey.Append(pubkey);
+                EncPreMaster.AppendVector(pointpubkey,1);
             }
             TlsBlob.ValidateCertificate(m_objServerCerts, m_strHost);
 
@@ -554,7 +554,7 @@ namespace Evneno.Email
             // Send notification that client encrypts from now
             TlsBlob ccs = new TlsBlob();
             ccs.Append(1, 1);
-            Send(TlsContentType.ctChangeCiherSpec, ccs, null);
+            Send(TlsContentType.ctChangeCipherSpec, ccs, null);
 
             //Send Client finished message
             TlsBlob Finished = new TlsBlob();
@@ -620,7 +620,7 @@ namespace Evneno.Email
             if(m_nTlsVersion == TLS_VERSION_1_2)
             {
                 Send12(ContentType, Body, pServerResponse);
-                return	;
+                return;
             }
 
             TlsBlob objEnvelope = new TlsBlob();
@@ -671,7 +671,7 @@ namespace Evneno.Email
             }
 
             //Call InitializeKeys as the last step of handshake processing
-            if (ContentType == TlsContentType.ctChangeCiherSpec)
+            if (ContentType == TlsContentType.ctChangeCipherSpec)
             {
                 InitializeKey(TlsConnectionEnd.ceClient);
             }
@@ -743,7 +743,7 @@ namespace Evneno.Email
             while (p < tot_len)
             {
                 TlsContentType nContentType = (TlsContentType)(pBlob[p]);
-                if ((int)nContentType < 20 || (int)nContentType > 23)
+                if (nContentType < TlsContentType.ctChangeCipherSpec || nContentType > TlsContentType.ctApplicationData)
                     return true;
 
                 p++;
@@ -816,12 +816,10 @@ namespace Evneno.Email
 
             while (p < objData.Length)
             {
-                TlsBlob objBody = new TlsBlob();
-
                 TlsContentType nContentType = (TlsContentType)(objData[p]);
                 p++;
 
-                if ((int)nContentType < 20 || (int)nContentType > 23 ||
+                if (nContentType < TlsContentType.ctChangeCipherSpec || nContentType > TlsContentType.ctApplicationData ||
                     p + 2 > objData.Length) break;
 
                 //Check version and compression method
@@ -840,7 +838,7 @@ namespace Evneno.Email
                 }
 
                 p += 2;
-                objBody = objData.SubBlob(p, nLength);
+                TlsBlob objBody = objData.SubBlob(p, nLength);
                 p += nLength;
 
                 //Check if received data is encrypted
@@ -892,7 +890,7 @@ namespace Evneno.Email
                 }
 
                 //Check content type
-                if (nContentType == TlsContentType.ctChangeCiherSpec)
+                if (nContentType == TlsContentType.ctChangeCipherSpec)
                 {
                     InitializeKey(TlsConnectionEnd.ceServer);
                 }
@@ -1176,9 +1174,7 @@ namespace Evneno.Email
                     //Encrypt
                     m_pClientKey.Encrypt12(body);
 
-                    TlsBlob tmp = new TlsBlob();
-                    tmp = iv;
-                    tmp += body;
+                    TlsBlob tmp = iv + body;
 
                     objEnvelope.AppendVector(tmp, 2);
                 }
@@ -1195,10 +1191,7 @@ namespace Evneno.Email
 
                     AesGCM.Encrypt(m_objClientWriteKey, iv, Body, aad, out c, out t);
 
-                    TlsBlob tmp = new TlsBlob();
-                    tmp = nonce_explicit;
-                    tmp += c;
-                    tmp += t;
+                    TlsBlob tmp = nonce_explicit + c + t;
 
                     objEnvelope.AppendVector(tmp, 2);
 
@@ -1220,7 +1213,7 @@ namespace Evneno.Email
             }
 
             //Call InitializeKeys as the last step of handshake processing
-            if (ContentType == TlsContentType.ctChangeCiherSpec)
+            if (ContentType == TlsContentType.ctChangeCipherSpec)
             {
                 InitializeKey(TlsConnectionEnd.ceClient);
             }
@@ -1281,7 +1274,7 @@ namespace Evneno.Email
                 TlsContentType nContentType = (TlsContentType)(objData[p]);
                 p++;
 
-                if ((int)nContentType < 20 || (int)nContentType > 23 ||
+                if (nContentType < TlsContentType.ctChangeCipherSpec || nContentType > TlsContentType.ctApplicationData ||
                     p + 2 > objData.Length) break;
 
                 //Check version and compression method
@@ -1380,7 +1373,7 @@ namespace Evneno.Email
                 }
 
                 //Check content type
-                if (nContentType == TlsContentType.ctChangeCiherSpec)
+                if (nContentType == TlsContentType.ctChangeCipherSpec)
                 {
                     InitializeKey(TlsConnectionEnd.ceServer);
                 }
