@@ -1,5 +1,4 @@
 using System.IO;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 
 namespace Evneno.Email
@@ -23,15 +22,14 @@ namespace Evneno.Email
             m_obj3DES.IV = m_objIV.m_pBuffer;
             m_obj3DES.Mode = CipherMode.CBC;
             m_obj3DES.Padding = PaddingMode.PKCS7;
-            int cb8K1 = 8 - (Data.Length + 1) % 8;
+            int cbPad = 8 - (Data.Length + 1) % 8;
             TlsBlob objPad = new TlsBlob();
-            objPad.Fill((byte)cb8K1, cb8K1 + 1);
+            objPad.Fill((byte)cbPad, cbPad + 1);
             Data = Data + objPad;
             ICryptoTransform objEncryptor = m_obj3DES.CreateEncryptor();
             byte[] pData = new byte[Data.Length];
             objEncryptor.TransformBlock(Data.m_pBuffer, 0, Data.Length, pData, 0);
-            TlsBlob objNewData = new TlsBlob(pData);
-            Data.Set(objNewData);
+            Data.Set(pData);
             m_objIV.Set(Data.SubBlob(Data.Length - 8,8));
         }
         public override void Decrypt(ref TlsBlob Data)
@@ -78,9 +76,9 @@ namespace Evneno.Email
         public override void Encrypt(ref TlsBlob Data)
         {
             //padding
-            int cb16K1 = 16 - (Data.Length + 1) % 16;
+            int cbPad = 16 - (Data.Length + 1) % 16;
             TlsBlob objPad = new TlsBlob();
-            objPad.Fill((byte)cb16K1, cb16K1 + 1);
+            objPad.Fill((byte)cbPad, cbPad + 1);
             Data = Data + objPad;
             using (RijndaelManaged objRijndaelManaged = new RijndaelManaged())
             {
@@ -160,7 +158,6 @@ namespace Evneno.Email
         }
         public override void Decrypt12(TlsBlob Data)
         {
-            Data.SubBlob(Data.Length - 16, 16);
             using (RijndaelManaged objRijndaelManaged = new RijndaelManaged())
             {
                 objRijndaelManaged.Key = m_objKey.m_pBuffer;

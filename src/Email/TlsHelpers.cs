@@ -652,11 +652,7 @@ namespace Evneno.Email
 			
 			p36.Fill(0x36,64);
 			
-			TlsBlob result = new TlsBlob();
-
-			result = TlsBlob.SHA((ak ^ p5c) + TlsBlob.SHA((ak ^ p36) + message));
-
-			return result;
+			return TlsBlob.SHA((ak ^ p5c) + TlsBlob.SHA((ak ^ p36) + message));
 		}
         
 
@@ -684,11 +680,7 @@ namespace Evneno.Email
 			
 			p36.Fill(0x36,64);
 			
-			TlsBlob result = new TlsBlob();
-
-			result = TlsBlob.MD5((ak ^ p5c) + TlsBlob.MD5((ak ^ p36) + message));
-
-			return result;
+			return TlsBlob.MD5((ak ^ p5c) + TlsBlob.MD5((ak ^ p36) + message));
 		}		
 
 		public static TlsBlob HMAC_SHA256(TlsBlob key,TlsBlob message)
@@ -715,11 +707,7 @@ namespace Evneno.Email
 			
 			p36.Fill(0x36,64);
 
-			TlsBlob result = new TlsBlob();
-
-			result = TlsBlob.SHA256((ak ^ p5c) + TlsBlob.SHA256((ak ^ p36) + message));
-
-			return result;
+			return TlsBlob.SHA256((ak ^ p5c) + TlsBlob.SHA256((ak ^ p36) + message));
 		}
 
 		public static TlsBlob P_SHA(TlsBlob secret,TlsBlob seed,int dwDesiredLength)
