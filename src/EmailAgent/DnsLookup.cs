@@ -281,8 +281,6 @@ namespace Evneno.EmailAgent
 
 		public void ObtainDnsServers()
 		{
-			IPGlobalProperties prop = IPGlobalProperties.GetIPGlobalProperties();
-
 			List<IPAddress> list = new List<IPAddress>();
 
 			NetworkInterface[] arrNi = NetworkInterface.GetAllNetworkInterfaces();
