@@ -331,9 +331,7 @@ namespace Evneno.EmailAgent
 			internal virtual void Write(string message)
 			{ 
 				System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
-				byte[] b = new Byte[1024];
-
-				b = ascii.GetBytes(message);
+				byte[] b = ascii.GetBytes(message);
 				
 				NetworkStream stream = GetStream();
 				stream.Write(b, 0, b.Length);
@@ -521,8 +519,8 @@ namespace Evneno.EmailAgent
                 //
                 if (password != null &&  password.Length > 7 && password.Substring(0, 7).Equals("[OAUTH]", StringComparison.InvariantCultureIgnoreCase)) {
 
-                    string commandHex = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", username, password.Substring(7));
-                    string command = String.Concat("AUTH XOAUTH2 ", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(commandHex)), "\r\n");
+                    string authString = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", username, password.Substring(7));
+                    string command = String.Concat("AUTH XOAUTH2 ", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(authString)), "\r\n");
 
                     Write(command);
 
@@ -561,11 +559,9 @@ namespace Evneno.EmailAgent
 				byte[] bArray = System.Text.Encoding.UTF8.GetBytes(message);
 				m_objTls.SocketSend(bArray, 0, bArray.Length, false);
 
-				int n = 0;
 				Evneno.Email.TlsBlob Blob = new Evneno.Email.TlsBlob();
 				do 
 				{
-					n++;
 					m_objTls.Receive (Blob);
 				} while ( this.IsEntireReplyReceived(Blob.m_pBuffer) == false);
 
@@ -656,8 +652,8 @@ namespace Evneno.EmailAgent
 		object m_objCountLock = new object();
 		int m_nMasterThreadCount = 0;
 		int m_nThreadCount = 0;
-		AutoResetEvent m_objAutoResetEvent = new AutoResetEvent(false);
-		AutoResetEvent m_objAutoResetEvent2 = new AutoResetEvent(false);
+		AutoResetEvent m_objPollEvent = new AutoResetEvent(false);
+		AutoResetEvent m_objPop3Event = new AutoResetEvent(false);
 		readonly object m_objStopLock = new Object();
 		bool m_bStopping;
 		byte[] m_arrStatus = new byte[MAX_THREADS];
@@ -669,8 +665,8 @@ namespace Evneno.EmailAgent
 			m_bStopping = false;
 
 			m_objQueue.Clear();
-			m_objAutoResetEvent.Reset();
-			m_objAutoResetEvent2.Reset();
+			m_objPollEvent.Reset();
+			m_objPop3Event.Reset();
 
 			List<Thread> Threads = new List<Thread>();
 
@@ -847,7 +843,7 @@ namespace Evneno.EmailAgent
 				if (nRecordsAdded == 0 && m_objQueue.Count == 0)
 					nTimeout = m_nNextPollingIfEmpty;
 
-				m_objAutoResetEvent.WaitOne(nTimeout, false);
+				m_objPollEvent.WaitOne(nTimeout, false);
 			}
 
 			lock (m_objQueueLock)
@@ -1016,14 +1012,14 @@ namespace Evneno.EmailAgent
 						if (strNext.Length < 4)
 							throw new QueueException(QueueError.QM_ERROR, "Invalid message file format, line too short.");
 
-						string sbNextCommand = strNext.Substring(0, 4);
+						string strCommand = strNext.Substring(0, 4);
 
-						if (string.Compare(sbNextCommand, "HELO") == 0 || string.Compare(sbNextCommand, "EHLO") == 0)
+						if (string.Compare(strCommand, "HELO") == 0 || string.Compare(strCommand, "EHLO") == 0)
 						{
 							strHelo = strNext; // read this line at message send
 							break;
 						}
-						if (string.Compare(sbNextCommand, "HOST") == 0)
+						if (string.Compare(strCommand, "HOST") == 0)
 						{
 							strHost = strNext.Substring(5, strNext.Length - 5);
 
@@ -1042,15 +1038,15 @@ namespace Evneno.EmailAgent
 							bOverride = true;
 						}
 
-						if (string.Compare(sbNextCommand, "USER") == 0 && strNext.Length > 5)
+						if (string.Compare(strCommand, "USER") == 0 && strNext.Length > 5)
 							strUsername = strNext.Substring(5, strNext.Length - 5);
-						else if (string.Compare(sbNextCommand, "PASS") == 0 && strNext.Length > 5)
+						else if (string.Compare(strCommand, "PASS") == 0 && strNext.Length > 5)
 							strPassword = strNext.Substring(5, strNext.Length - 5);
-						else if (string.Compare(sbNextCommand, "PORT") == 0 && strNext.Length > 5)
+						else if (string.Compare(strCommand, "PORT") == 0 && strNext.Length > 5)
 							int.TryParse(strNext.Substring(5, strNext.Length - 5), out nPort);
-						else if (string.Compare(sbNextCommand, "TOUT") == 0 && strNext.Length > 5)
+						else if (string.Compare(strCommand, "TOUT") == 0 && strNext.Length > 5)
 							int.TryParse(strNext.Substring(5, strNext.Length - 5), out nTimeout);
-						else if (string.Compare(sbNextCommand, "DATA") == 0)
+						else if (string.Compare(strCommand, "DATA") == 0)
 						{
 							File.Delete(strPath);
 							throw new QueueException(QueueError.QM_ERROR, "Invalid message format, HELO or EHLO not found.");
@@ -1069,11 +1065,11 @@ namespace Evneno.EmailAgent
 						if (strNext.Length < 4)
 							throw new QueueException(QueueError.QM_ERROR, "Invalid message file format, line shorter than 4 characters.");
 
-						string sbNextCommand = strNext.Substring(0, 4);
+						string strCommand = strNext.Substring(0, 4);
 	
 						objCtx.SetFromAndTo(strNext);
 
-						if (string.Compare(sbNextCommand, "DATA") == 0)
+						if (string.Compare(strCommand, "DATA") == 0)
 							break;
 		
 						results.Add(strNext + "\r\n"); 
@@ -1096,13 +1092,13 @@ namespace Evneno.EmailAgent
 							else
 							{
 								DnsLookup objResolver = new DnsLookup();
-								string [] results2 = objResolver.LookupMxRecord (m_objDNSServer, strResult);
+								string [] arrMxHosts = objResolver.LookupMxRecord (m_objDNSServer, strResult);
 
-                                if (results2.Length > 0)
+                                if (arrMxHosts.Length > 0)
 								{
-									for (int i = 0; i < results2.Length; i++)
+									for (int i = 0; i < arrMxHosts.Length; i++)
 									{
-										if (ConnectSmtp(strPath, strHelo, results2[i], 25, null, null, 0, nTimeout, ref objCtx))
+										if (ConnectSmtp(strPath, strHelo, arrMxHosts[i], 25, null, null, 0, nTimeout, ref objCtx))
 										{
 											if (strMailFrom != null)
 												SocketSend(objCtx, strMailFrom, true);
@@ -1113,7 +1109,7 @@ namespace Evneno.EmailAgent
 										}
 										else 
 										{
-											if (i == results2.Length - 1)
+											if (i == arrMxHosts.Length - 1)
 												return QueueError.QM_FAILURE;
 											else
 												continue; // couldn't connect, try another
@@ -1145,7 +1141,7 @@ namespace Evneno.EmailAgent
 			}
 			catch(Exception e)
 			{
-				QueueError error = (QueueError)(e.GetType() == typeof(QueueException) ? ((QueueException)e).m_nType : QueueError.QM_SYSTEM);
+				QueueError error = e.GetType() == typeof(QueueException) ? ((QueueException)e).m_nType : QueueError.QM_SYSTEM;
 
 				if (this.m_bDNSMode == true && e.Message.Length > 1 && e.Message.TrimStart('[')[0] == '5')
 					error = QueueError.QM_ERROR;
@@ -1210,35 +1206,35 @@ namespace Evneno.EmailAgent
             objCtx.m_tcp = new TcpClient();
             objCtx.m_tls = null;
 
-			string [] srtHosts = strHost.Split(new char [] {','});
+			string [] strHosts = strHost.Split(new char [] {','});
 			int nHost;
 
-			for (nHost = 0; nHost < srtHosts.Length; nHost++)
+			for (nHost = 0; nHost < strHosts.Length; nHost++)
 			{
 				try
 				{
-					objCtx.m_tcp.Connect(srtHosts[nHost].Trim(), nPort);
-					objCtx.m_host = srtHosts[nHost].Trim();
+					objCtx.m_tcp.Connect(strHosts[nHost].Trim(), nPort);
+					objCtx.m_host = strHosts[nHost].Trim();
 
 					if (nTimeout > 0)
 					{
-						int nSecs = nTimeout;
-						int nMicroSecs = nTimeout;
+						int nSendTimeout = nTimeout;
+						int nReceiveTimeout = nTimeout;
 
 						if (nTimeout > 1000000)
 						{
-							nSecs = 1000 * ((nTimeout / 1000) % 1000);
-							nMicroSecs = 1000 * ((nTimeout / 1000000));
+							nSendTimeout = 1000 * ((nTimeout / 1000) % 1000);
+							nReceiveTimeout = 1000 * ((nTimeout / 1000000));
 						}
 
-						objCtx.Sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, nSecs);
-						objCtx.Sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, nMicroSecs);
+						objCtx.Sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, nSendTimeout);
+						objCtx.Sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, nReceiveTimeout);
 					}
 				} 
 			    catch (Exception e1) 
 				{
 					// If there's another host try it, otherwise report failure
-					if (nHost == srtHosts.Length-1)
+					if (nHost == strHosts.Length-1)
 					{
 						LogMessage(QueueError.QM_FAILURE, "SMTP error connecting to " + 
 							string.Format("{0} on Port {1}: ", strHost, nPort) + e1.Message, objCtx);
@@ -1322,9 +1318,9 @@ namespace Evneno.EmailAgent
 					// prepend password with string [OAUTH]
 					if (strPassword != null && strPassword.Length > 7 && strPassword.Substring(0, 7).Equals("[OAUTH]", StringComparison.InvariantCultureIgnoreCase))
 					{
-						string strHexCommand = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", strUsername, strPassword.Substring(7));
+						string strAuthString = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", strUsername, strPassword.Substring(7));
 
-						strSecret = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(strHexCommand));
+						strSecret = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(strAuthString));
 						string strCommand = "AUTH XOAUTH2 " + strSecret + "\r\n";
 
 						SocketSend(objCtx, strCommand, true);
@@ -1606,7 +1602,7 @@ namespace Evneno.EmailAgent
 					m_nPOP3Status = STATUS_THREAD_IDLE;
 				}
 			
-				m_objAutoResetEvent2.WaitOne(m_nPOP3NextPoll, false);
+				m_objPop3Event.WaitOne(m_nPOP3NextPoll, false);
 			}
 
 			TraceWrite("POP3 thread ends.", DEBUG_FLAG_POP3_THREAD);
@@ -1670,8 +1666,8 @@ namespace Evneno.EmailAgent
 				m_bStopping = true;
 			}
 
-			m_objAutoResetEvent.Set();
-			m_objAutoResetEvent2.Set();
+			m_objPollEvent.Set();
+			m_objPop3Event.Set();
 		}
 
 		public bool IsStopped()
